@@ -544,6 +544,7 @@ namespace Device_Controller
                     {
                         _workerMessage = "Processing Card Job ... Please Wait";
                         worker.ReportProgress(0);
+                        SaveToXmlFile(xmlResponse);
 
                         // The builder's output is parsed again here, and ProcessJob receives its
                         // InnerXml.
