@@ -1,9 +1,10 @@
 // Stand-in for the smart-card reader's PC/SC wrapper (namespace MT.PCSC). The reader is a device
 // that can't be had here, so this is a plain replacement, not the maker's code. The readers it
 // lists come from the environment variable SMARTCARD_READERS, names separated by ';'. The card in
-// a connected reader answers 90 00 to every command of four bytes or more, 67 00 (wrong length) to
-// a shorter one.
+// a connected reader takes 200 ms to answer each command, as a chip card takes its time: 90 00 to
+// every command of four bytes or more, 67 00 (wrong length) to a shorter one.
 using System;
+using System.Threading;
 
 namespace MT.PCSC
 {
@@ -40,6 +41,7 @@ namespace MT.PCSC
             {
                 throw new InvalidOperationException("The smart card reader is not connected.");
             }
+            Thread.Sleep(200);
             return (command.Length < 4) ? new byte[] { 0x67, 0x00 } : new byte[] { 0x90, 0x00 };
         }
     }
