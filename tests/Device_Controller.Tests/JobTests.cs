@@ -42,24 +42,16 @@ namespace Device_Controller.Tests
             Assert.Contains("<TrackData1>B4000123456789010^SAMPLE/JANE^2812101</TrackData1>", saved);
         }
 
-        [Fact]
-        public void AnUnregisteredDeviceStopsPollingWithoutRestart()
+        [Theory]
+        [InlineData(Harness.Unregistered, "The EC500 is not registered.", false)]
+        [InlineData(Harness.Disabled, "The EC500 is in a pending or disabled mode.", true)]
+        public void AStoppingServerCodeStopsPolling(string serial, string message, bool restart)
         {
-            Environment.SetEnvironmentVariable("PRINTER_SERIAL", Harness.Unregistered);
+            Environment.SetEnvironmentVariable("PRINTER_SERIAL", serial);
             _harness.Start();
-            _harness.Until(() => !_harness.WorkerBusy && _harness.Text("txtMessage") == "The EC500 is not registered.");
+            _harness.Until(() => !_harness.WorkerBusy && _harness.Text("txtMessage") == message);
             Assert.False(_harness.PollTimer.Enabled);
-            Assert.False(_harness.Get<Button>("btnRestart").Visible);
-        }
-
-        [Fact]
-        public void ADisabledDeviceStopsPollingWithRestart()
-        {
-            Environment.SetEnvironmentVariable("PRINTER_SERIAL", Harness.Disabled);
-            _harness.Start();
-            _harness.Until(() => !_harness.WorkerBusy && _harness.Text("txtMessage") == "The EC500 is in a pending or disabled mode.");
-            Assert.False(_harness.PollTimer.Enabled);
-            Assert.True(_harness.Get<Button>("btnRestart").Visible);
+            Assert.Equal(restart, _harness.Get<Button>("btnRestart").Visible);
         }
 
         [Fact]
@@ -84,7 +76,7 @@ namespace Device_Controller.Tests
             _harness.Dialogs.Clear();
             _harness.Get<Button>("btnRestart").PerformClick();
             Assert.Equal("Offline", _harness.Text("txtServerStatus"));
-            Assert.Contains(_harness.Dialogs, text => text.StartsWith("Job Server Status Error: Unable to reach the QwickCards Job Server (http://localhost:8750/JobServer)"));
+            Assert.Contains(_harness.Dialogs, text => text.StartsWith("Job Server Status Error: Unable to reach the ") && text.Contains(" Job Server (http://localhost:8750/JobServer) at this time."));
             Assert.False(_harness.PollTimer.Enabled);
 
             _harness.StartServer();
