@@ -368,12 +368,13 @@ namespace Device_Controller
         }
 
         /// <summary>
-        /// Runs on the UI thread after each GetNextJob. It shows e.Result, then either finishes a
-        /// deferred close, restarts polling, or shows the stopped state.
+        /// Runs on the UI thread after each GetNextJob. It shows e.Result, or the message of an
+        /// exception that left GetNextJob, then either finishes a deferred close, restarts polling,
+        /// or shows the stopped state.
         /// </summary>
         private void backgroundWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            string resultMessage = (string)e.Result;
+            string resultMessage = (e.Error != null) ? e.Error.Message : (string)e.Result;
             if (!String.IsNullOrEmpty(resultMessage))
             {
                 // The prefix is stripped before display, e.g. "MSB:text" shows "text" in a message
@@ -567,9 +568,15 @@ namespace Device_Controller
                             XmlNode xmlNode = null;
                             // On failure the printer reply is parsed as XML as well. Its
                             // ReturnMsg, when present, becomes both the message shown and the one
-                            // posted.
-                            xmlDevSettings.LoadXml(qcResponse);
-                            xmlNode = xmlDevSettings.SelectSingleNode("/PrintStatus/CommandStatus/ReturnMsg");
+                            // posted. An empty reply, or one that isn't XML, gives the text below.
+                            try
+                            {
+                                xmlDevSettings.LoadXml(qcResponse);
+                                xmlNode = xmlDevSettings.SelectSingleNode("/PrintStatus/CommandStatus/ReturnMsg");
+                            }
+                            catch (XmlException)
+                            {
+                            }
                             if (xmlNode != null)
                             {
                                 e.Result = xmlNode.InnerText;
@@ -587,7 +594,7 @@ namespace Device_Controller
                             // job outcome is still posted below.
                             _formStop = true;
                             _showRestart = true;
-                            SetDeviceLEDStatus(false);
+                            this.Invoke(new Action<bool>(SetDeviceLEDStatus), false);
                             xmlNode = null;
                         }
                     }
@@ -625,7 +632,7 @@ namespace Device_Controller
                 if ((result == (int)ActionCode.ECNOTREGISTERED) || (result == (int)ActionCode.ECMISSINGKEY) || (result == (int)ActionCode.ECDISABLEDMODE) || (result == (int)ActionCode.NOPERMISSION))
                 {
                     this._formStop = true;
-                    SetDeviceLEDStatus(false);
+                    this.Invoke(new Action<bool>(SetDeviceLEDStatus), false);
                 }
             }
 

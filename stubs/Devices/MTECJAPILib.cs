@@ -6,7 +6,8 @@
 //   PRINTER_NO_CARD      when set, the card hopper is empty
 //   PRINTER_COVER_OPEN   when set, the cover is open
 //   PRINTER_NO_RIBBON    when set, the ribbon is missing
-//   PRINTER_UNPLUGGED    when set, every call gets a nonzero code, as from an unplugged printer
+//   PRINTER_UNPLUGGED    when set, every call gets a nonzero code and no reply, as from an
+//                        unplugged printer
 //   PRINTER_JOB_FAILURE  when set, ProcessJob fails with this text as its ReturnMsg
 using System;
 using System.Xml;
@@ -56,7 +57,8 @@ namespace MTECJAPI
 
         /// <summary>
         /// Runs a DeviceSettings job and replies with its PrintStatus: the tracks it was asked to
-        /// encode, read back, and the hopper the card came from.
+        /// encode, read back, and the hopper the card came from. A printer that isn't connected gives
+        /// no reply.
         /// </summary>
         public long ProcessJob(string printerName, string xml, ref string response)
         {
@@ -64,32 +66,30 @@ namespace MTECJAPI
             long result = 0;
             string message = String.Empty;
 
+            response = String.Empty;
             if (!IsConnected(printerName))
             {
-                result = NOT_CONNECTED;
-                message = "The printer " + printerName + " is not connected.";
+                return NOT_CONNECTED;
             }
-            else
+
+            try
             {
-                try
-                {
-                    job.LoadXml(xml);
-                    if (job.SelectSingleNode("/DeviceSettings/D2T2") == null)
-                    {
-                        result = JOB_FAILED;
-                        message = "The job has no DeviceSettings/D2T2 section.";
-                    }
-                    else if (IsSet("PRINTER_JOB_FAILURE"))
-                    {
-                        result = JOB_FAILED;
-                        message = Environment.GetEnvironmentVariable("PRINTER_JOB_FAILURE");
-                    }
-                }
-                catch (XmlException ex)
+                job.LoadXml(xml);
+                if (job.SelectSingleNode("/DeviceSettings/D2T2") == null)
                 {
                     result = JOB_FAILED;
-                    message = "The job is not XML: " + ex.Message;
+                    message = "The job has no DeviceSettings/D2T2 section.";
                 }
+                else if (IsSet("PRINTER_JOB_FAILURE"))
+                {
+                    result = JOB_FAILED;
+                    message = Environment.GetEnvironmentVariable("PRINTER_JOB_FAILURE");
+                }
+            }
+            catch (XmlException ex)
+            {
+                result = JOB_FAILED;
+                message = "The job is not XML: " + ex.Message;
             }
 
             bool encoded = (result == 0) && (GetText(job, "/DeviceSettings/MagEncode/MagEncodeEnable").ToUpper() == "TRUE");

@@ -132,19 +132,45 @@ namespace Device_Controller.Tests
             Assert.True(_harness.Get<Button>("btnRestart").Visible);
         }
 
-        [Fact]
-        public void APrinterFailureIsShownAndPostedAndStopsPolling()
+        /// <summary>
+        /// The printer fails mid-job with its ReturnMsg, or with no reply at all (unplugged). The
+        /// worker's LED change is checked for cross-thread use of the form's controls.
+        /// </summary>
+        [Theory]
+        [InlineData("PRINTER_JOB_FAILURE", "Card jam", "ReturnCode=1 <CommandStatus><ReturnCode>1</ReturnCode><ReturnMsg>Card jam</ReturnMsg>")]
+        [InlineData("PRINTER_UNPLUGGED", "ExpressCard error while processing XML instructions", "ReturnCode=2 <CommandStatus><ReturnCode>2</ReturnCode><ReturnMsg>ExpressCard error while processing XML instructions</ReturnMsg>")]
+        public void APrinterFailureIsShownAndPostedAndStopsPolling(string variable, string message, string posted)
         {
-            Environment.SetEnvironmentVariable("PRINTER_JOB_FAILURE", "Card jam");
             _harness.Queue("02-gift-card.xml");
-            _harness.Start();
-            _harness.Until(() => !_harness.WorkerBusy && _harness.Results().Length == 1);
-            Assert.Equal("Card jam", _harness.Text("txtMessage"));
-            Assert.Contains("ReturnCode=1 <CommandStatus><ReturnCode>1</ReturnCode><ReturnMsg>Card jam</ReturnMsg>", _harness.Results()[0]);
+            Control.CheckForIllegalCrossThreadCalls = true;
+            try
+            {
+                _harness.Start();
+                _harness.Until(() => _harness.Text("txtMessage").StartsWith("Retrieving new job"));
+                Environment.SetEnvironmentVariable(variable, variable == "PRINTER_UNPLUGGED" ? "1" : message);
+                _harness.Until(() => !_harness.WorkerBusy && _harness.Results().Length == 1);
+            }
+            finally
+            {
+                Control.CheckForIllegalCrossThreadCalls = false;
+            }
+            Assert.Equal(message, _harness.Text("txtMessage"));
+            Assert.Contains(posted, _harness.Results()[0]);
             Assert.False(_harness.PollTimer.Enabled);
             Assert.True(_harness.Get<Button>("btnRestart").Visible);
             Assert.Equal("0", _harness.Text("txtTransCount"));
             Assert.False(File.Exists(Path.Combine(_harness.TempPath, "Result XML", "ResultXML.xml")));
+        }
+
+        [Fact]
+        public void AnErrorInsideAJobIsShownAndPollingGoesOn()
+        {
+            Harness.SetAppSetting("SaveResultXML", "true");
+            File.WriteAllText(Path.Combine(_harness.TempPath, "Result XML"), "a file in the way of the folder");
+            _harness.Queue("02-gift-card.xml");
+            _harness.Start();
+            _harness.Until(() => _harness.Text("txtMessage").Contains("Result XML"));
+            Assert.True(_harness.PollTimer.Enabled);
         }
     }
 }
