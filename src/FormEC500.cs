@@ -8,6 +8,7 @@ using System.Windows.Forms;
 using System.Xml;
 using System.Configuration;
 using System.IO;
+using System.Security;
 using NLog;
 using MTECJAPI;
 using EMVBridgeLibrary;
@@ -683,10 +684,13 @@ namespace Device_Controller
 
         /// <summary>
         /// true shows the green tray icon and LED, false the red ones. Both images are replaced on
-        /// every call.
+        /// every call, and the previous ones disposed.
         /// </summary>
         private void SetDeviceLEDStatus(bool start)
         {
+            Icon previousIcon = NotifyIcon.Icon;
+            Image previousImage = ledDeviceStatus.Image;
+
            if (start)
             {
                 NotifyIcon.Icon = new Icon(Device_Controller.Properties.Resources.GreenBtn, 32, 32);
@@ -697,6 +701,11 @@ namespace Device_Controller
                 NotifyIcon.Icon = new Icon(Device_Controller.Properties.Resources.RedBtn, 32, 32);
                 ledDeviceStatus.Image = new Bitmap(Device_Controller.Properties.Resources.RedLed);
             }
+
+            if (previousIcon != null)
+                previousIcon.Dispose();
+            if (previousImage != null)
+                previousImage.Dispose();
         }
 
         private void NotifyIcon_MouseDoubleClick(object sender, MouseEventArgs e)
@@ -743,8 +752,9 @@ namespace Device_Controller
             }
 
             /// <summary>
-            /// Builds the CommandStatus fragment for PostJobResultWS. Null fields give empty
-            /// elements, e.g. &lt;Track1Data&gt;&lt;/Track1Data&gt;. Always returns 0.
+            /// Builds the CommandStatus fragment for PostJobResultWS, each field escaped for XML.
+            /// Null fields give empty elements, e.g. &lt;Track1Data&gt;&lt;/Track1Data&gt;. Always
+            /// returns 0.
             /// </summary>
             public int getQwickCardsResponse(out string lpstrResponse)
             {
@@ -752,28 +762,28 @@ namespace Device_Controller
 
                 returnString = "<CommandStatus>";
                 returnString += "<ReturnCode>";
-                returnString += m_strReturnCode;
+                returnString += SecurityElement.Escape(m_strReturnCode);
                 returnString += "</ReturnCode>";
                 returnString += "<ReturnMsg>";
-                returnString += m_strReturnMsg;
+                returnString += SecurityElement.Escape(m_strReturnMsg);
                 returnString += "</ReturnMsg>";
                 returnString += "<Track1Data>";
-                returnString += m_strTrack1Data;
+                returnString += SecurityElement.Escape(m_strTrack1Data);
                 returnString += "</Track1Data>";
                 returnString += "<Track2Data>";
-                returnString += m_strTrack2Data;
+                returnString += SecurityElement.Escape(m_strTrack2Data);
                 returnString += "</Track2Data>";
                 returnString += "<Track3Data>";
-                returnString += m_strTrack3Data;
+                returnString += SecurityElement.Escape(m_strTrack3Data);
                 returnString += "</Track3Data>";
                 returnString += "<MagnePrint>";
-                returnString += m_strMagnePrintData;
+                returnString += SecurityElement.Escape(m_strMagnePrintData);
                 returnString += "</MagnePrint>";
                 returnString += "<Location>";
-                returnString += m_strBinLocation;
+                returnString += SecurityElement.Escape(m_strBinLocation);
                 returnString += "</Location>";
                 returnString += "<CardHopperIndex>";
-                returnString += m_strHopperIndex;
+                returnString += SecurityElement.Escape(m_strHopperIndex);
                 returnString += "</CardHopperIndex>";
                 returnString += "</CommandStatus>";
 
@@ -899,9 +909,9 @@ namespace Device_Controller
                 // Leading whitespace before an XML declaration makes the load fail, hence the
                 // trim.
                 lpstrDefinition = lpstrDefinition.Trim();
-                // Encoding.ASCII turns every non-ASCII character into '?', so such characters in
-                // the definition reach the printer replaced.
-                byte[] byteArray = Encoding.ASCII.GetBytes(lpstrDefinition);
+                // UTF-8, which the XML reader assumes when no other encoding is declared, so
+                // non-ASCII characters in the definition reach the printer unchanged.
+                byte[] byteArray = Encoding.UTF8.GetBytes(lpstrDefinition);
                 checkStream = new MemoryStream(byteArray);
                 devSettingsXml.Load(checkStream);
 
@@ -1800,6 +1810,7 @@ namespace Device_Controller
                         {
                             userImage.Save(imagePath, imageFormat);
                         }
+                        userImage.Dispose();
                         userImage = null;
                         imageFormat = null;
                     }
