@@ -85,7 +85,7 @@ namespace Device_Controller
                 SetDeviceLEDStatus(true);
                 btnRestart.Visible = false;
                 txtServerStatus.Text = "Online (" + webResult + ")";
-                txtMessage.Text = GetErrorMessage(1);
+                txtMessage.Text = GetErrorMessage((int)ActionCode.PASS);
             }
             else
             {
@@ -1189,7 +1189,7 @@ namespace Device_Controller
                             // TextData, TextPositionXY, TextSide and the font name, size, colour,
                             // bold, italic and strike-through values are required in each line. A
                             // missing one makes the method return -1.
-                            inMsgXmlDoc.SelectSingleNode("descendant::D2T2/" + myProcess).InnerText = lineOfText[index - 1].SelectSingleNode("descendant::TextData").InnerText + "";
+                            inMsgXmlDoc.SelectSingleNode("descendant::D2T2/" + myProcess).InnerText = lineOfText[index - 1].SelectSingleNode("descendant::TextData").InnerText;
 
                             // TextFormatFlags is optional and is emitted only when present.
                             if (lineOfText[index - 1].SelectSingleNode("descendant::TextFormatFlags") != null)
@@ -1197,48 +1197,48 @@ namespace Device_Controller
                                 myProcess = "TextFormatFlags" + index.ToString();
                                 oDataElement = inMsgXmlDoc.CreateElement(myProcess);
                                 inMsgXmlDoc.SelectSingleNode("descendant::D2T2").AppendChild(oDataElement);
-                                inMsgXmlDoc.SelectSingleNode("descendant::D2T2/" + myProcess).InnerText = lineOfText[index - 1].SelectSingleNode("descendant::TextFormatFlags").InnerText + "";
+                                inMsgXmlDoc.SelectSingleNode("descendant::D2T2/" + myProcess).InnerText = lineOfText[index - 1].SelectSingleNode("descendant::TextFormatFlags").InnerText;
                             }
 
                             myProcess = "TextPositionXY" + index.ToString();
                             oDataElement = inMsgXmlDoc.CreateElement(myProcess);
                             inMsgXmlDoc.SelectSingleNode("descendant::D2T2").AppendChild(oDataElement);
-                            inMsgXmlDoc.SelectSingleNode("descendant::D2T2/" + myProcess).InnerText = lineOfText[index - 1].SelectSingleNode("descendant::TextPositionXY").InnerText + "";
+                            inMsgXmlDoc.SelectSingleNode("descendant::D2T2/" + myProcess).InnerText = lineOfText[index - 1].SelectSingleNode("descendant::TextPositionXY").InnerText;
 
                             myProcess = "TextSide" + index.ToString();
                             oDataElement = inMsgXmlDoc.CreateElement(myProcess);
                             inMsgXmlDoc.SelectSingleNode("descendant::D2T2").AppendChild(oDataElement);
-                            inMsgXmlDoc.SelectSingleNode("descendant::D2T2/" + myProcess).InnerText = lineOfText[index - 1].SelectSingleNode("descendant::TextSide").InnerText + "";
+                            inMsgXmlDoc.SelectSingleNode("descendant::D2T2/" + myProcess).InnerText = lineOfText[index - 1].SelectSingleNode("descendant::TextSide").InnerText;
 
                             myProcess = "TextFontName" + index.ToString();
                             oDataElement = inMsgXmlDoc.CreateElement(myProcess);
                             inMsgXmlDoc.SelectSingleNode("descendant::D2T2").AppendChild(oDataElement);
-                            inMsgXmlDoc.SelectSingleNode("descendant::D2T2/" + myProcess).InnerText = lineOfText[index - 1].SelectSingleNode("descendant::TextFontName").InnerText + "";
+                            inMsgXmlDoc.SelectSingleNode("descendant::D2T2/" + myProcess).InnerText = lineOfText[index - 1].SelectSingleNode("descendant::TextFontName").InnerText;
 
                             myProcess = "TextFontSize" + index.ToString();
                             oDataElement = inMsgXmlDoc.CreateElement(myProcess);
                             inMsgXmlDoc.SelectSingleNode("descendant::D2T2").AppendChild(oDataElement);
-                            inMsgXmlDoc.SelectSingleNode("descendant::D2T2/" + myProcess).InnerText = lineOfText[index - 1].SelectSingleNode("descendant::TextFontSize").InnerText + "";
+                            inMsgXmlDoc.SelectSingleNode("descendant::D2T2/" + myProcess).InnerText = lineOfText[index - 1].SelectSingleNode("descendant::TextFontSize").InnerText;
 
                             myProcess = "TextFontColor" + index.ToString();
                             oDataElement = inMsgXmlDoc.CreateElement(myProcess);
                             inMsgXmlDoc.SelectSingleNode("descendant::D2T2").AppendChild(oDataElement);
-                            inMsgXmlDoc.SelectSingleNode("descendant::D2T2/" + myProcess).InnerText = lineOfText[index - 1].SelectSingleNode("descendant::TextFontColor").InnerText + "";
+                            inMsgXmlDoc.SelectSingleNode("descendant::D2T2/" + myProcess).InnerText = lineOfText[index - 1].SelectSingleNode("descendant::TextFontColor").InnerText;
 
                             myProcess = "TextFontBold" + index.ToString();
                             oDataElement = inMsgXmlDoc.CreateElement(myProcess);
                             inMsgXmlDoc.SelectSingleNode("descendant::D2T2").AppendChild(oDataElement);
-                            inMsgXmlDoc.SelectSingleNode("descendant::D2T2/" + myProcess).InnerText = lineOfText[index - 1].SelectSingleNode("descendant::TextFontBold").InnerText + "";
+                            inMsgXmlDoc.SelectSingleNode("descendant::D2T2/" + myProcess).InnerText = lineOfText[index - 1].SelectSingleNode("descendant::TextFontBold").InnerText;
 
                             myProcess = "TextFontItalic" + index.ToString();
                             oDataElement = inMsgXmlDoc.CreateElement(myProcess);
                             inMsgXmlDoc.SelectSingleNode("descendant::D2T2").AppendChild(oDataElement);
-                            inMsgXmlDoc.SelectSingleNode("descendant::D2T2/" + myProcess).InnerText = lineOfText[index - 1].SelectSingleNode("descendant::TextFontItalic").InnerText + "";
+                            inMsgXmlDoc.SelectSingleNode("descendant::D2T2/" + myProcess).InnerText = lineOfText[index - 1].SelectSingleNode("descendant::TextFontItalic").InnerText;
 
                             myProcess = "TextFontStrikeThru" + index.ToString();
                             oDataElement = inMsgXmlDoc.CreateElement(myProcess);
                             inMsgXmlDoc.SelectSingleNode("descendant::D2T2").AppendChild(oDataElement);
-                            inMsgXmlDoc.SelectSingleNode("descendant::D2T2/" + myProcess).InnerText = lineOfText[index - 1].SelectSingleNode("descendant::TextFontStrikeThru").InnerText + "";
+                            inMsgXmlDoc.SelectSingleNode("descendant::D2T2/" + myProcess).InnerText = lineOfText[index - 1].SelectSingleNode("descendant::TextFontStrikeThru").InnerText;
 
                             // GetXMLInnerText gives an empty string for an absent element, so an
                             // empty underline value is left out just like an absent one.
@@ -1248,7 +1248,7 @@ namespace Device_Controller
                                 myProcess = "TextFontUnderline" + index.ToString();
                                 oDataElement = inMsgXmlDoc.CreateElement(myProcess);
                                 inMsgXmlDoc.SelectSingleNode("descendant::D2T2").AppendChild(oDataElement);
-                                inMsgXmlDoc.SelectSingleNode("descendant::D2T2/" + myProcess).InnerText = outMessage + "";
+                                inMsgXmlDoc.SelectSingleNode("descendant::D2T2/" + myProcess).InnerText = outMessage;
                             }
 
                             // KeyLine is optional, but when present all six KeyLine values are
@@ -1258,32 +1258,32 @@ namespace Device_Controller
                                 myProcess = "TextKeyLine" + index.ToString();
                                 oDataElement = inMsgXmlDoc.CreateElement(myProcess);
                                 inMsgXmlDoc.SelectSingleNode("descendant::D2T2").AppendChild(oDataElement);
-                                inMsgXmlDoc.SelectSingleNode("descendant::D2T2/" + myProcess).InnerText = lineOfText[index - 1].SelectSingleNode("descendant::TextKeyLine").InnerText + "";
+                                inMsgXmlDoc.SelectSingleNode("descendant::D2T2/" + myProcess).InnerText = lineOfText[index - 1].SelectSingleNode("descendant::TextKeyLine").InnerText;
 
                                 myProcess = "TextKeyLineColor" + index.ToString();
                                 oDataElement = inMsgXmlDoc.CreateElement(myProcess);
                                 inMsgXmlDoc.SelectSingleNode("descendant::D2T2").AppendChild(oDataElement);
-                                inMsgXmlDoc.SelectSingleNode("descendant::D2T2/" + myProcess).InnerText = lineOfText[index - 1].SelectSingleNode("descendant::TextKeyLineColor").InnerText + "";
+                                inMsgXmlDoc.SelectSingleNode("descendant::D2T2/" + myProcess).InnerText = lineOfText[index - 1].SelectSingleNode("descendant::TextKeyLineColor").InnerText;
 
                                 myProcess = "TextKeyLineTop" + index.ToString();
                                 oDataElement = inMsgXmlDoc.CreateElement(myProcess);
                                 inMsgXmlDoc.SelectSingleNode("descendant::D2T2").AppendChild(oDataElement);
-                                inMsgXmlDoc.SelectSingleNode("descendant::D2T2/" + myProcess).InnerText = lineOfText[index - 1].SelectSingleNode("descendant::TextKeyLineTop").InnerText + "";
+                                inMsgXmlDoc.SelectSingleNode("descendant::D2T2/" + myProcess).InnerText = lineOfText[index - 1].SelectSingleNode("descendant::TextKeyLineTop").InnerText;
 
                                 myProcess = "TextKeyLineBottom" + index.ToString();
                                 oDataElement = inMsgXmlDoc.CreateElement(myProcess);
                                 inMsgXmlDoc.SelectSingleNode("descendant::D2T2").AppendChild(oDataElement);
-                                inMsgXmlDoc.SelectSingleNode("descendant::D2T2/" + myProcess).InnerText = lineOfText[index - 1].SelectSingleNode("descendant::TextKeyLineBottom").InnerText + "";
+                                inMsgXmlDoc.SelectSingleNode("descendant::D2T2/" + myProcess).InnerText = lineOfText[index - 1].SelectSingleNode("descendant::TextKeyLineBottom").InnerText;
 
                                 myProcess = "TextKeyLineLeft" + index.ToString();
                                 oDataElement = inMsgXmlDoc.CreateElement(myProcess);
                                 inMsgXmlDoc.SelectSingleNode("descendant::D2T2").AppendChild(oDataElement);
-                                inMsgXmlDoc.SelectSingleNode("descendant::D2T2/" + myProcess).InnerText = lineOfText[index - 1].SelectSingleNode("descendant::TextKeyLineLeft").InnerText + "";
+                                inMsgXmlDoc.SelectSingleNode("descendant::D2T2/" + myProcess).InnerText = lineOfText[index - 1].SelectSingleNode("descendant::TextKeyLineLeft").InnerText;
 
                                 myProcess = "TextKeyLineRight" + index.ToString();
                                 oDataElement = inMsgXmlDoc.CreateElement(myProcess);
                                 inMsgXmlDoc.SelectSingleNode("descendant::D2T2").AppendChild(oDataElement);
-                                inMsgXmlDoc.SelectSingleNode("descendant::D2T2/" + myProcess).InnerText = lineOfText[index - 1].SelectSingleNode("descendant::TextKeyLineRight").InnerText + "";
+                                inMsgXmlDoc.SelectSingleNode("descendant::D2T2/" + myProcess).InnerText = lineOfText[index - 1].SelectSingleNode("descendant::TextKeyLineRight").InnerText;
                             }
                         }
                     }
@@ -1677,7 +1677,7 @@ namespace Device_Controller
                     inMsgXmlDoc.SelectSingleNode("descendant::MagEncode/MagEncodeEnable").InnerText = "FALSE";
                 }
 
-                outMessage = inMsgXmlDoc.InnerXml.ToString();
+                outMessage = inMsgXmlDoc.InnerXml;
             }
             catch (Exception e)
             {
