@@ -1717,11 +1717,9 @@ namespace Device_Controller
             string[] fileMetadata = null;
             string localPath;
             string encodedImageData = String.Empty;
-            string jobServerImageID = String.Empty;
             string checkFile = String.Empty;
             BinaryReader binReader = null;
 
-            jobServerImageID = imageID;
             imageType = String.Empty;
 
             localPath = (string)GetAppSettingsValue("TempPath");
@@ -1738,18 +1736,18 @@ namespace Device_Controller
                 // The ID is checked against the folder before it goes into the search pattern. An
                 // ID that resolves outside localPath leaves checkFile empty, so the test below
                 // fails and the image comes from the Job Server.
-                if (IsInsideFolder(localPath, localPath + jobServerImageID))
+                if (IsInsideFolder(localPath, localPath + imageID))
                 {
                     // The pattern ID + "*" also returns files whose names merely start with the
                     // ID. The exact test below keeps "42.png" for ID 42 but drops "421.png".
-                    string[] localFiles = Directory.GetFiles(localPath, jobServerImageID + "*");
+                    string[] localFiles = Directory.GetFiles(localPath, imageID + "*");
                     foreach (string file in localFiles)
                     {
                         fileMetadata = Path.GetFileName(file).Split('.');
                         // This is a case-sensitive comparison against the part before the first
                         // dot. The first matching file wins, and its second dot-separated part
                         // becomes imageType and the extension of checkFile.
-                        if (String.Compare(jobServerImageID, fileMetadata[0]) == 0)
+                        if (String.Compare(imageID, fileMetadata[0]) == 0)
                         {
                             checkFile = localPath + fileMetadata[0] + "." + fileMetadata[1];
                             imageType = fileMetadata[1];
@@ -1762,7 +1760,7 @@ namespace Device_Controller
             {
                 // With no cache folder, or no TempPath, this path has no extension and cannot
                 // exist, so the test below falls through to the Job Server.
-                checkFile = localPath + jobServerImageID;
+                checkFile = localPath + imageID;
             }
 
             // Encoded base64 data if image exists in local directory
@@ -1777,8 +1775,7 @@ namespace Device_Controller
             {
                 int result = 0;
 
-                // The request uses the original imageID. The server supplies imageType, which also
-                // names the extension of the cached copy.
+                // The server supplies imageType, which also names the extension of the cached copy.
                 result = JSWS.GetImageWS(DSN, imageID, ref encodedImageData, ref imageType);
                 if ((result == 0) && (!String.IsNullOrEmpty(encodedImageData)))
                 {
