@@ -898,7 +898,7 @@ namespace Device_Controller
             XmlElement oDataElement;
             XmlNodeList imageLayer;
             XmlNodeList lineOfText;
-            int imageCount2, imageCount;
+            int foregroundCount, backgroundCount;
             int Result = 0;
             bool bTrack1 = false;
             bool bTrack2 = false;
@@ -1076,15 +1076,15 @@ namespace Device_Controller
                         // For example, 2 background and 1 foreground give NumImages 3, ImageData1
                         // and ImageData2 for the background, and ImageData3 for the foreground.
                         imageLayer = devSettingsXml.SelectNodes("descendant::Images/Image[ImageLayer='BACKGROUND']");
-                        imageCount = imageLayer.Count;
+                        backgroundCount = imageLayer.Count;
                         imageLayer = devSettingsXml.SelectNodes("descendant::Images/Image[ImageLayer='FOREGROUND']");
-                        imageCount2 = imageLayer.Count;
-                        inMsgXmlDoc.SelectSingleNode("descendant::D2T2/NumImages").InnerText = (imageCount + imageCount2).ToString();
+                        foregroundCount = imageLayer.Count;
+                        inMsgXmlDoc.SelectSingleNode("descendant::D2T2/NumImages").InnerText = (backgroundCount + foregroundCount).ToString();
 
                         // Images whose ImageLayer is neither BACKGROUND nor FOREGROUND are not
                         // counted and not sent.
                         imageLayer = devSettingsXml.SelectNodes("descendant::Images/Image[ImageLayer='BACKGROUND']");
-                        for (int index = 1; index <= imageCount; index++)
+                        for (int index = 1; index <= backgroundCount; index++)
                         {
                             myProcess = "ImageDataEncodeType" + index.ToString();
                             oDataElement = inMsgXmlDoc.CreateElement(myProcess);
@@ -1123,9 +1123,9 @@ namespace Device_Controller
 
                         imageLayer = devSettingsXml.SelectNodes("descendant::Images/Image[ImageLayer='FOREGROUND']");
                         // Foreground numbering continues after the background images. index -
-                        // imageCount - 1 maps back to a 0-based position: with imageCount 2, index
-                        // 3 reads foreground image 0.
-                        for (int index = (imageCount + 1); index <= (imageCount + imageCount2); index++)
+                        // backgroundCount - 1 maps back to a 0-based position: with backgroundCount
+                        // 2, index 3 reads foreground image 0.
+                        for (int index = (backgroundCount + 1); index <= (backgroundCount + foregroundCount); index++)
                         {
                             myProcess = "ImageDataEncodeType" + index.ToString();
                             oDataElement = inMsgXmlDoc.CreateElement(myProcess);
@@ -1135,12 +1135,12 @@ namespace Device_Controller
                             myProcess = "ImageSide" + index.ToString();
                             oDataElement = inMsgXmlDoc.CreateElement(myProcess);
                             inMsgXmlDoc.SelectSingleNode("descendant::D2T2").AppendChild(oDataElement);
-                            inMsgXmlDoc.SelectSingleNode("descendant::D2T2/" + myProcess).InnerText = imageLayer[index - imageCount - 1].SelectSingleNode("descendant::ImageSide").InnerText;
+                            inMsgXmlDoc.SelectSingleNode("descendant::D2T2/" + myProcess).InnerText = imageLayer[index - backgroundCount - 1].SelectSingleNode("descendant::ImageSide").InnerText;
 
                             myProcess = "ImageScaleXYWH" + index.ToString();
                             oDataElement = inMsgXmlDoc.CreateElement(myProcess);
                             inMsgXmlDoc.SelectSingleNode("descendant::D2T2").AppendChild(oDataElement);
-                            inMsgXmlDoc.SelectSingleNode("descendant::D2T2/" + myProcess).InnerText = imageLayer[index - imageCount - 1].SelectSingleNode("descendant::ImageScaleXYWH").InnerText;
+                            inMsgXmlDoc.SelectSingleNode("descendant::D2T2/" + myProcess).InnerText = imageLayer[index - backgroundCount - 1].SelectSingleNode("descendant::ImageScaleXYWH").InnerText;
 
                             myProcess = "ImageSize" + index.ToString();
                             oDataElement = inMsgXmlDoc.CreateElement(myProcess);
@@ -1150,7 +1150,7 @@ namespace Device_Controller
                             myProcess = "ImageData" + index.ToString();
                             oDataElement = inMsgXmlDoc.CreateElement(myProcess);
                             inMsgXmlDoc.SelectSingleNode("descendant::D2T2").AppendChild(oDataElement);
-                            string sImageID = imageLayer[index - imageCount - 1].SelectSingleNode("descendant::ImageID").InnerText;
+                            string sImageID = imageLayer[index - backgroundCount - 1].SelectSingleNode("descendant::ImageID").InnerText;
                             inMsgXmlDoc.SelectSingleNode("descendant::D2T2/" + myProcess).InnerText = GetImage(sImageID, DSN, out imageType);
 
                             myProcess = "ImageType" + index.ToString();
